@@ -1,0 +1,242 @@
+using Microsoft.Win32;
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+namespace Civil_Profiler
+{
+    /// <summary>
+    /// Registers the plug-in loaders for AutoCAD and BricsCAD; shows no window, and a CAD product
+    /// with no registry key or folder is skipped silently.
+    /// </summary>
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            string path = Application.ExecutablePath;
+            SaveToAC(path);
+            SaveToBC(path);
+        }
+
+        private static void SaveToAC(string exePath)
+        {
+            string dllPathAC = Path.GetDirectoryName(exePath) + @"\Civil Profiler AC.dll";
+            string lspPathAC = Path.GetDirectoryName(exePath) + @"\civil_profiler_ac.lsp";
+
+            // The leading underscore uses the English command name. For an exe in C:\Tools this
+            // builds (command "_netload" "C:\Tools\Civil Profiler AC.dll") before the slash swap.
+            string loadStringAC = @"(command ""_netload"" """ + dllPathAC + @""")";
+            // AutoLISP reads a backslash as an escape, so paths must use forward slashes, giving
+            // "C:/Tools/Civil Profiler AC.dll".
+            loadStringAC = loadStringAC.Replace("\\", "/");
+
+            SaveTextOnFile(lspPathAC, loadStringAC);
+
+            AutoCADAddStartupApplication(lspPathAC);
+        }
+
+        private static void SaveToBC(string exePath)
+        {
+            string dllPathBC = Path.GetDirectoryName(exePath) + @"\Civil Profiler BC.dll";
+            string lspPathBC = Path.GetDirectoryName(exePath) + @"\civil_profiler_bc.lsp";
+
+            string loadStringBC = @"(command ""_netload"" """ + dllPathBC + @""")";
+            loadStringBC = loadStringBC.Replace("\\", "/");
+
+            SaveTextOnFile(lspPathBC, loadStringBC);
+
+            // BricsCAD is registered two ways: through the appload.dfs files and through the
+            // profile Startup keys.
+            BricsCADLoadToFile(lspPathBC);
+
+            BricsCADAddStartupApplication(lspPathBC);
+        }
+
+        private static void BricsCADAddStartupApplication(string filename)
+        {
+            RegistryKey keyApplication = Registry.CurrentUser.OpenSubKey(@"Software\Bricsys\BricsCAD\");
+            if (keyApplication == null)
+            {
+                return;
+            }
+
+            foreach (string str in keyApplication.GetSubKeyNames())
+            {
+                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str.ToString());
+
+                foreach (string str1 in keyAppVersion.GetSubKeyNames())
+                {
+                    RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(str1).OpenSubKey("Profiles");
+
+                    foreach (string str2 in applicationProfiles.GetSubKeyNames())
+                    {
+                        RegistryKey keyRegKey = applicationProfiles.OpenSubKey(str2).OpenSubKey(@"Dialogs\Appload\Startup", true);
+                        if (keyRegKey != null)
+                        {
+                            GetSubKey(keyRegKey, filename, true);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void BricsCADLoadToFile(string lspPath)
+        {
+            // The parent of LocalApplicationData is the user's AppData folder, and Roaming sits
+            // beneath it.
+            string userPath = System.IO.Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).ToString();
+            if (!System.IO.Directory.Exists(userPath + "\\Roaming\\Bricsys\\BricsCAD"))
+            {
+                return;
+            }
+
+            foreach (string cadVersion in System.IO.Directory.GetDirectories(userPath + "\\Roaming\\Bricsys\\BricsCAD"))
+            {
+                DirectoryInfo cadVersionInfo = new DirectoryInfo(cadVersion);
+                foreach (DirectoryInfo supportDir in cadVersionInfo.GetDirectories())
+                {
+                    if (File.Exists(supportDir.FullName + "\\appload.dfs"))
+                    {
+                        bool isFileFullWithText = false;
+
+                        using (StreamReader stream = File.OpenText(supportDir.FullName + "\\appload.dfs"))
+                        {
+                            string readLine;
+                            while ((readLine = stream.ReadLine()) != null)
+                            {
+                                // This is an exact, case-sensitive whole-line match; a path that
+                                // differs only in case or spacing counts as absent.
+                                if (readLine == lspPath)
+                                {
+                                    isFileFullWithText = true;
+                                }
+                            }
+                        }
+                        if (!isFileFullWithText)
+                        {
+                            // CreateText truncates the file, so it ends up holding only this
+                            // loader line.
+                            using (StreamWriter sw = File.CreateText(supportDir.FullName + "\\appload.dfs"))
+                            {
+                                sw.WriteLine(lspPath);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void AutoCADAddStartupApplication(string filename)
+        {
+            RegistryKey keyApplication = Registry.CurrentUser.OpenSubKey(@"Software\Autodesk\AutoCAD\");
+            if (keyApplication == null)
+            {
+                return;
+            }
+
+            foreach (string str in keyApplication.GetSubKeyNames())
+            {
+                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str.ToString());
+
+                foreach (string str1 in keyAppVersion.GetSubKeyNames())
+                {
+                    // Only these four profile key names are processed; other AutoCAD profile roots
+                    // are left untouched.
+                    if (str1 == "ACAD-4101:409" || str1 == "ACAD-5101:409" || str1 == "ACAD-6101:409" || str1 == "ACAD-7101:409")
+                    {
+                        RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(str1, true).OpenSubKey("Profiles");
+
+                        foreach (string str2 in applicationProfiles.GetSubKeyNames())
+                        {
+                            RegistryKey regKey = applicationProfiles.OpenSubKey(str2, true);
+                            RegistryKey keyRegKey = regKey.OpenSubKey(@"Dialogs\Appload\Startup", true);
+
+                            // AutoCAD creates a missing Startup key, while BricsCAD skips profiles
+                            // that have none.
+                            if (keyRegKey == null)
+                            {
+                                try
+                                {
+                                    keyRegKey = regKey.CreateSubKey(@"Dialogs\Appload\Startup", true);
+                                }
+                                catch
+                                {
+                                    MessageBox.Show("Greska prilikom kreiranja ključa u AutoCAD-u!", filename, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                }
+                            }
+
+                            if (keyRegKey != null)
+                            {
+                                GetSubKey(keyRegKey, filename);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns false without writing when the path is already a value of the key, so running
+        /// the program again adds no duplicate entry.
+        /// </summary>
+        private static bool GetSubKey(RegistryKey key, string path, bool bBC = false)
+        {
+            string[] valueNames = key.GetValueNames();
+
+            foreach (string valueName in valueNames)
+            {
+                if (key.GetValue(valueName).ToString() == path)
+                {
+                    return false;
+                }
+            }
+
+            // The new entry is numbered by the count of existing values. With NumStartup, 1Startup
+            // and 2Startup present, it writes "3Startup" and sets NumStartup to 3.
+            int num = valueNames.Length;
+
+            key.SetValue(num.ToString() + "Startup", path);
+
+            // AutoCAD gets NumStartup as a string, while BricsCAD gets it as a DWORD.
+            if (!bBC)
+            {
+                key.SetValue("NumStartup", (valueNames.Length).ToString());
+            }
+            else
+            {
+                key.SetValue("NumStartup", valueNames.Length);
+            }
+
+            return true;
+        }
+
+        private static void SaveTextOnFile(string fileName, string fileText)
+        {
+            try
+            {
+                // The file is recreated so it always holds exactly one load line; any failure is
+                // reported in a message box and not rethrown.
+                if (File.Exists(fileName))
+                {
+                    File.Delete(fileName);
+                }
+
+                using (StreamWriter sw = File.CreateText(fileName))
+                {
+                    sw.WriteLine(fileText);
+                }
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message);
+            }
+        }
+    }
+}
