@@ -121,9 +121,7 @@ namespace Civil_Profiler
                         }
                         if (!isFileFullWithText)
                         {
-                            // CreateText truncates the file, so it ends up holding only this
-                            // loader line.
-                            using (StreamWriter sw = File.CreateText(supportDir.FullName + "\\appload.dfs"))
+                            using (StreamWriter sw = File.AppendText(supportDir.FullName + "\\appload.dfs"))
                             {
                                 sw.WriteLine(lspPath);
                             }
@@ -149,7 +147,7 @@ namespace Civil_Profiler
                 {
                     // Only these four profile key names are processed; other AutoCAD profile roots
                     // are left untouched.
-                    if (str1 == "ACAD-4101:409" || str1 == "ACAD-5101:409" || str1 == "ACAD-6101:409" || str1 == "ACAD-7101:409")
+                    if (str1.ToUpperInvariant() == "ACAD-4101:409" || str1.ToUpperInvariant() == "ACAD-5101:409" || str1.ToUpperInvariant() == "ACAD-6101:409" || str1.ToUpperInvariant() == "ACAD-7101:409")
                     {
                         RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(str1, true).OpenSubKey("Profiles");
 
@@ -198,20 +196,21 @@ namespace Civil_Profiler
                 }
             }
 
-            // The new entry is numbered by the count of existing values. With NumStartup, 1Startup
-            // and 2Startup present, it writes "3Startup" and sets NumStartup to 3.
-            int num = valueNames.Length;
+            // The new entry is numbered by the count of existing values, NumStartup counted as if
+            // present. With NumStartup, 1Startup and 2Startup present, it writes "3Startup" and sets
+            // NumStartup to 3; a key with no values gets "1Startup" and NumStartup 1.
+            int num = valueNames.Length + (key.GetValue("NumStartup") == null ? 1 : 0);
 
             key.SetValue(num.ToString() + "Startup", path);
 
             // AutoCAD gets NumStartup as a string, while BricsCAD gets it as a DWORD.
             if (!bBC)
             {
-                key.SetValue("NumStartup", (valueNames.Length).ToString());
+                key.SetValue("NumStartup", (num).ToString());
             }
             else
             {
-                key.SetValue("NumStartup", valueNames.Length);
+                key.SetValue("NumStartup", num);
             }
 
             return true;
