@@ -44,6 +44,14 @@ namespace Civil_Profiler.Tests
 
         void RunProgram() => Mono(Path.Combine(appDir, "Civil Profiler.exe"));
 
+        /// <summary>Installs the stand-in's CADs, runs the program once and returns what they load.</summary>
+        string LoadsAfterOneRun()
+        {
+            StandIn("install");
+            RunProgram();
+            return StandIn();
+        }
+
         /// <summary>The registered entry and, under it, the netload line that its file holds.</summary>
         string Loader(string cad) =>
             appDir + @"\civil_profiler_" + cad.ToLower() + ".lsp\n    (command \"_netload\" \"" +
@@ -52,9 +60,7 @@ namespace Civil_Profiler.Tests
         [Fact]
         public void AutoCADProfilesOfTheFourRootsLoadTheLoader()
         {
-            StandIn("install");
-            RunProgram();
-            string loads = StandIn();
+            string loads = LoadsAfterOneRun();
 
             Assert.Contains(@"acad-7101:409\profiles\fresh\dialogs\appload\startup" + "\n  1Startup " + Loader("AC"), loads, StringComparison.OrdinalIgnoreCase);
             Assert.Contains(@"acad-7101:409\profiles\listed\dialogs\appload\startup" + "\n  1Startup C:\\Plugins\\other_ac.lsp\n  2Startup " + Loader("AC"), loads, StringComparison.OrdinalIgnoreCase);
@@ -64,18 +70,13 @@ namespace Civil_Profiler.Tests
         [Fact]
         public void BricsCADApploadDfsKeepsItsLinesAndGetsTheLoader()
         {
-            StandIn("install");
-            RunProgram();
-
-            Assert.Contains("appload.dfs\n  C:\\Plugins\\other_bc.lsp\n  " + Loader("BC"), StandIn());
+            Assert.Contains("appload.dfs\n  C:\\Plugins\\other_bc.lsp\n  " + Loader("BC"), LoadsAfterOneRun());
         }
 
         [Fact]
         public void BricsCADProfilesWithAStartupKeyLoadTheLoader()
         {
-            StandIn("install");
-            RunProgram();
-            string loads = StandIn();
+            string loads = LoadsAfterOneRun();
 
             Assert.Contains(@"en_us\profiles\default\dialogs\appload\startup" + "\n  1Startup " + Loader("BC"), loads, StringComparison.OrdinalIgnoreCase);
             Assert.Contains(@"en_us\profiles\nostartup has no Startup key", loads, StringComparison.OrdinalIgnoreCase);
@@ -94,9 +95,7 @@ namespace Civil_Profiler.Tests
         [Fact]
         public void RunningTwiceLoadsNothingTwice()
         {
-            StandIn("install");
-            RunProgram();
-            string once = StandIn();
+            string once = LoadsAfterOneRun();
             RunProgram();
 
             Assert.Equal(once, StandIn());
