@@ -74,6 +74,10 @@ namespace Civil_Profiler
                 foreach (string str1 in keyAppVersion.GetSubKeyNames())
                 {
                     RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(str1).OpenSubKey("Profiles");
+                    if (applicationProfiles == null)
+                    {
+                        continue;
+                    }
 
                     foreach (string str2 in applicationProfiles.GetSubKeyNames())
                     {

@@ -50,6 +50,7 @@ namespace CadStandIn
             string bcad = BricsCAD + @"\V24x64\en_US\Profiles\";
             Registry.CurrentUser.CreateSubKey(bcad + @"Default\" + Startup).SetValue("NumStartup", 0);
             Registry.CurrentUser.CreateSubKey(bcad + "NoStartup");
+            Registry.CurrentUser.CreateSubKey(BricsCAD + @"\V24x64\NoProfiles");
 
             string dfsFolder = Path.Combine(DfsFolder, "V24x64", "en_US");
             Directory.CreateDirectory(dfsFolder);
@@ -73,6 +74,11 @@ namespace CadStandIn
                 foreach (string root in keyVersion.GetSubKeyNames())
                 {
                     RegistryKey profiles = keyVersion.OpenSubKey(root + @"\Profiles");
+                    if (profiles == null)
+                    {
+                        Console.WriteLine(keyVersion.Name + @"\" + root + " has no Profiles key");
+                        continue;
+                    }
                     foreach (string profile in profiles.GetSubKeyNames())
                     {
                         RegistryKey startup = profiles.OpenSubKey(profile + @"\" + Startup);

@@ -80,6 +80,7 @@ namespace Civil_Profiler.Tests
 
             Assert.Contains(@"en_us\profiles\default\dialogs\appload\startup" + "\n  1Startup " + Loader("BC"), loads, StringComparison.OrdinalIgnoreCase);
             Assert.Contains(@"en_us\profiles\nostartup has no Startup key", loads, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains(@"v24x64\noprofiles has no Profiles key", loads, StringComparison.OrdinalIgnoreCase);
         }
 
         [Fact]
