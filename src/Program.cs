@@ -69,7 +69,7 @@ namespace Civil_Profiler
 
             foreach (string str in keyApplication.GetSubKeyNames())
             {
-                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str.ToString());
+                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str);
 
                 foreach (string str1 in keyAppVersion.GetSubKeyNames())
                 {
@@ -95,13 +95,13 @@ namespace Civil_Profiler
         {
             // The parent of LocalApplicationData is the user's AppData folder, and Roaming sits
             // beneath it.
-            string userPath = System.IO.Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).ToString();
-            if (!System.IO.Directory.Exists(userPath + "\\Roaming\\Bricsys\\BricsCAD"))
+            string userPath = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).ToString();
+            if (!Directory.Exists(userPath + "\\Roaming\\Bricsys\\BricsCAD"))
             {
                 return;
             }
 
-            foreach (string cadVersion in System.IO.Directory.GetDirectories(userPath + "\\Roaming\\Bricsys\\BricsCAD"))
+            foreach (string cadVersion in Directory.GetDirectories(userPath + "\\Roaming\\Bricsys\\BricsCAD"))
             {
                 DirectoryInfo cadVersionInfo = new DirectoryInfo(cadVersion);
                 foreach (DirectoryInfo supportDir in cadVersionInfo.GetDirectories())
@@ -145,7 +145,7 @@ namespace Civil_Profiler
 
             foreach (string str in keyApplication.GetSubKeyNames())
             {
-                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str.ToString());
+                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str);
 
                 foreach (string str1 in keyAppVersion.GetSubKeyNames())
                 {
@@ -210,7 +210,7 @@ namespace Civil_Profiler
             // AutoCAD gets NumStartup as a string, while BricsCAD gets it as a DWORD.
             if (!bBC)
             {
-                key.SetValue("NumStartup", (num).ToString());
+                key.SetValue("NumStartup", num.ToString());
             }
             else
             {
