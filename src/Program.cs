@@ -67,21 +67,21 @@ namespace Civil_Profiler
                 return;
             }
 
-            foreach (string str in keyApplication.GetSubKeyNames())
+            foreach (string versionName in keyApplication.GetSubKeyNames())
             {
-                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str);
+                RegistryKey keyAppVersion = keyApplication.OpenSubKey(versionName);
 
-                foreach (string str1 in keyAppVersion.GetSubKeyNames())
+                foreach (string rootName in keyAppVersion.GetSubKeyNames())
                 {
-                    RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(str1).OpenSubKey("Profiles");
+                    RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(rootName).OpenSubKey("Profiles");
                     if (applicationProfiles == null)
                     {
                         continue;
                     }
 
-                    foreach (string str2 in applicationProfiles.GetSubKeyNames())
+                    foreach (string profileName in applicationProfiles.GetSubKeyNames())
                     {
-                        RegistryKey keyRegKey = applicationProfiles.OpenSubKey(str2).OpenSubKey(@"Dialogs\Appload\Startup", true);
+                        RegistryKey keyRegKey = applicationProfiles.OpenSubKey(profileName).OpenSubKey(@"Dialogs\Appload\Startup", true);
                         if (keyRegKey != null)
                         {
                             GetSubKey(keyRegKey, filename, true);
@@ -143,21 +143,21 @@ namespace Civil_Profiler
                 return;
             }
 
-            foreach (string str in keyApplication.GetSubKeyNames())
+            foreach (string versionName in keyApplication.GetSubKeyNames())
             {
-                RegistryKey keyAppVersion = keyApplication.OpenSubKey(str);
+                RegistryKey keyAppVersion = keyApplication.OpenSubKey(versionName);
 
-                foreach (string str1 in keyAppVersion.GetSubKeyNames())
+                foreach (string rootName in keyAppVersion.GetSubKeyNames())
                 {
                     // Only these four profile key names are processed; other AutoCAD profile roots
                     // are left untouched.
-                    if (str1.ToUpperInvariant() == "ACAD-4101:409" || str1.ToUpperInvariant() == "ACAD-5101:409" || str1.ToUpperInvariant() == "ACAD-6101:409" || str1.ToUpperInvariant() == "ACAD-7101:409")
+                    if (rootName.ToUpperInvariant() == "ACAD-4101:409" || rootName.ToUpperInvariant() == "ACAD-5101:409" || rootName.ToUpperInvariant() == "ACAD-6101:409" || rootName.ToUpperInvariant() == "ACAD-7101:409")
                     {
-                        RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(str1, true).OpenSubKey("Profiles");
+                        RegistryKey applicationProfiles = keyAppVersion.OpenSubKey(rootName, true).OpenSubKey("Profiles");
 
-                        foreach (string str2 in applicationProfiles.GetSubKeyNames())
+                        foreach (string profileName in applicationProfiles.GetSubKeyNames())
                         {
-                            RegistryKey regKey = applicationProfiles.OpenSubKey(str2, true);
+                            RegistryKey regKey = applicationProfiles.OpenSubKey(profileName, true);
                             RegistryKey keyRegKey = regKey.OpenSubKey(@"Dialogs\Appload\Startup", true);
 
                             // AutoCAD creates a missing Startup key, while BricsCAD skips profiles
