@@ -84,7 +84,7 @@ namespace Civil_Profiler
                         RegistryKey keyRegKey = applicationProfiles.OpenSubKey(profileName).OpenSubKey(@"Dialogs\Appload\Startup", true);
                         if (keyRegKey != null)
                         {
-                            GetSubKey(keyRegKey, filename, true);
+                            AddStartupEntry(keyRegKey, filename, true);
                         }
                     }
                 }
@@ -176,7 +176,7 @@ namespace Civil_Profiler
 
                             if (keyRegKey != null)
                             {
-                                GetSubKey(keyRegKey, filename);
+                                AddStartupEntry(keyRegKey, filename);
                             }
                         }
                     }
@@ -188,7 +188,7 @@ namespace Civil_Profiler
         /// Returns false without writing when the path is already a value of the key, so running
         /// the program again adds no duplicate entry.
         /// </summary>
-        private static bool GetSubKey(RegistryKey key, string path, bool bBC = false)
+        private static bool AddStartupEntry(RegistryKey key, string path, bool isBricsCAD = false)
         {
             string[] valueNames = key.GetValueNames();
 
@@ -208,7 +208,7 @@ namespace Civil_Profiler
             key.SetValue(num.ToString() + "Startup", path);
 
             // AutoCAD gets NumStartup as a string, while BricsCAD gets it as a DWORD.
-            if (!bBC)
+            if (!isBricsCAD)
             {
                 key.SetValue("NumStartup", num.ToString());
             }
