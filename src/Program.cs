@@ -81,10 +81,10 @@ namespace Civil_Profiler
 
                     foreach (string profileName in applicationProfiles.GetSubKeyNames())
                     {
-                        RegistryKey keyRegKey = applicationProfiles.OpenSubKey(profileName).OpenSubKey(@"Dialogs\Appload\Startup", true);
-                        if (keyRegKey != null)
+                        RegistryKey startupKey = applicationProfiles.OpenSubKey(profileName).OpenSubKey(@"Dialogs\Appload\Startup", true);
+                        if (startupKey != null)
                         {
-                            AddStartupEntry(keyRegKey, filename, true);
+                            AddStartupEntry(startupKey, filename, true);
                         }
                     }
                 }
@@ -108,7 +108,7 @@ namespace Civil_Profiler
                 {
                     if (File.Exists(supportDir.FullName + "\\appload.dfs"))
                     {
-                        bool isFileFullWithText = false;
+                        bool isPathListed = false;
 
                         using (StreamReader stream = File.OpenText(supportDir.FullName + "\\appload.dfs"))
                         {
@@ -119,11 +119,11 @@ namespace Civil_Profiler
                                 // differs only in case or spacing counts as absent.
                                 if (readLine == lspPath)
                                 {
-                                    isFileFullWithText = true;
+                                    isPathListed = true;
                                 }
                             }
                         }
-                        if (!isFileFullWithText)
+                        if (!isPathListed)
                         {
                             using (StreamWriter sw = File.AppendText(supportDir.FullName + "\\appload.dfs"))
                             {
@@ -157,16 +157,16 @@ namespace Civil_Profiler
 
                         foreach (string profileName in applicationProfiles.GetSubKeyNames())
                         {
-                            RegistryKey regKey = applicationProfiles.OpenSubKey(profileName, true);
-                            RegistryKey keyRegKey = regKey.OpenSubKey(@"Dialogs\Appload\Startup", true);
+                            RegistryKey profileKey = applicationProfiles.OpenSubKey(profileName, true);
+                            RegistryKey startupKey = profileKey.OpenSubKey(@"Dialogs\Appload\Startup", true);
 
                             // AutoCAD creates a missing Startup key, while BricsCAD skips profiles
                             // that have none.
-                            if (keyRegKey == null)
+                            if (startupKey == null)
                             {
                                 try
                                 {
-                                    keyRegKey = regKey.CreateSubKey(@"Dialogs\Appload\Startup", true);
+                                    startupKey = profileKey.CreateSubKey(@"Dialogs\Appload\Startup", true);
                                 }
                                 catch
                                 {
@@ -174,9 +174,9 @@ namespace Civil_Profiler
                                 }
                             }
 
-                            if (keyRegKey != null)
+                            if (startupKey != null)
                             {
-                                AddStartupEntry(keyRegKey, filename);
+                                AddStartupEntry(startupKey, filename);
                             }
                         }
                     }
