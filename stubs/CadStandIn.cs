@@ -23,8 +23,8 @@ namespace CadStandIn
                 Install();
                 return;
             }
-            Play(AutoCAD);
-            Play(BricsCAD);
+            PrintLoads(AutoCAD);
+            PrintLoads(BricsCAD);
             if (Directory.Exists(DfsFolder))
             {
                 foreach (string dfs in Directory.GetFiles(DfsFolder, "appload.dfs", SearchOption.AllDirectories))
@@ -61,7 +61,7 @@ namespace CadStandIn
         /// Prints each profile of each version and root of the product, and the files that its
         /// Startup key lists, 1Startup to NumStartup.
         /// </summary>
-        static void Play(string product)
+        static void PrintLoads(string product)
         {
             RegistryKey keyProduct = Registry.CurrentUser.OpenSubKey(product);
             if (keyProduct == null)
