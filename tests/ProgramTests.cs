@@ -27,15 +27,17 @@ namespace Civil_Profiler.Tests
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             start.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();
+                string err = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                Assert.True(process.ExitCode == 0, exe + " " + args + " exited with " + process.ExitCode + ":\n" + err);
                 return output;
             }
         }
